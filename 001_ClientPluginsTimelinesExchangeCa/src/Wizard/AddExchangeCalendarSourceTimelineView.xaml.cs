@@ -1,0 +1,43 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Markup;
+using Oblatix.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+
+/// <summary>
+/// Interaction logic for AddExchangeCalendarSourceTimelineView.xaml
+/// </summary>
+public class AddExchangeCalendarSourceTimelineView : ViewControl, IComponentConnector
+{
+	private bool _contentLoaded;
+
+	public AddExchangeCalendarSourceTimelineView()
+	{
+		InitializeComponent();
+	}
+
+	[DebuggerNonUserCode]
+	[GeneratedCode("PresentationBuildTasks", "8.0.8.0")]
+	public void InitializeComponent()
+	{
+		if (_contentLoaded)
+		{
+			return;
+		}
+		_contentLoaded = true;
+		Uri resourceLocator = new Uri("/ClientPlugins.Timelines.ExchangeCalendar;component/wizard/addexchangecalendarsourcetimelineview.xaml", UriKind.Relative);
+		Application.LoadComponent(this, resourceLocator);
+	}
+
+	[DebuggerNonUserCode]
+	[GeneratedCode("PresentationBuildTasks", "8.0.8.0")]
+	[EditorBrowsable(EditorBrowsableState.Never)]
+	void IComponentConnector.Connect(int connectionId, object target)
+	{
+		_contentLoaded = true;
+	}
+}

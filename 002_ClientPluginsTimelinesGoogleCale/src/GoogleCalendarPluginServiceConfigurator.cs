@@ -1,0 +1,28 @@
+using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
+    {
+        private readonly PluginContext dx;
+
+        public GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext)
+        {
+            dx = pluginContext;
+        }
+
+        public void ConfigureServices(IServiceCollection services)
+        {
+            // The service instance is created eagerly with the plugin's content directory, so it
+            // exists before anything resolves it.
+            services.AddSingleton(new GoogleCalendarService(dx.ContentDir));
+            // The remaining types are singletons built by the container, which supplies their
+            // constructor arguments.
+            services.AddSingleton<GoogleCalendarDayViewLoader>();
+            services.AddSingleton<GoogleCalendarActivityFetcher>();
+            services.AddSingleton<GoogleCalendarImporter>();
+        }
+    }
+}

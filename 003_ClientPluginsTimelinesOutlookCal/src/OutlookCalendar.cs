@@ -1,0 +1,13 @@
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+public class OutlookCalendar
+{
+	public string Name { get; set; }
+
+	/// <summary>
+	/// Color is kept as an int rather than a WPF color type.
+	/// </summary>
+	public int Color { get; set; }
+
+	public string OutlookCalendarId { get; set; }
+}

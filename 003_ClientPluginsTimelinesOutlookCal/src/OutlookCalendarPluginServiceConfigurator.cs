@@ -1,0 +1,14 @@
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        // Registered as singletons, so one loader and one fetcher serve every timeline.
+        services.AddSingleton<OutlookCalendarDayViewLoader>();
+        services.AddSingleton<OutlookCalendarActivityFetcher>();
+    }
+}
