@@ -41,7 +41,7 @@ namespace Plugins.Socket
 
         public static LruCache<string, BrowserMessage> DocumentCacheByProcessName { get; private set; }
 
-        public static Dictionary<string, string> _mapProcessNames = new Dictionary<string, string>
+        public static Dictionary<string, string> _mapProcessNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             {"Telegram", "Telegram Desktop"},
             {"WhatsApp", "Telegram Desktop"},
