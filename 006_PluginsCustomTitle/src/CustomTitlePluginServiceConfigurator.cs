@@ -1,8 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using ManicTime;
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Databases.Enums;
-using Oblatix.ManicTime.Shared.Navigation;
 using Oblatix.ManicTime.Shared.Plugins;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
