@@ -6,7 +6,6 @@ using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.StaticSettings;
 using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.ManicTimeGrammar;
 using Oblatix.ManicTime.Shared.Time;

@@ -5,7 +5,6 @@ using Oblatix.ManicTime.Plugins.Folders;
 using Oblatix.ManicTime.Plugins.Groups;
 using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.AppSettings.StaticSettings;
 using Oblatix.ManicTime.Shared.DayStartShifting;
 using Oblatix.ManicTime.Shared.Helpers;
 using Oblatix.ManicTime.Shared.Logging;

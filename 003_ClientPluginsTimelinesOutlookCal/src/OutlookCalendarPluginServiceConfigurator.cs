@@ -1,4 +1,5 @@
 using ManicTime;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.OutlookCalendar;
@@ -10,5 +11,7 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
         // Registered as singletons, so one loader and one fetcher serve every timeline.
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        // Transient so each wizard run starts clean.
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

@@ -150,16 +150,6 @@ namespace Oblatix.ManicTime.Shared.DayStartShifting
 {
     using Oblatix.ManicTime.Shared.AppSettings;
 
-    /// <summary>
-    /// "Windows format" day numbers are OLE Automation dates; a shifted day starts at the shift.
-    /// </summary>
-    public static class WindowsDayStartShiftHelper
-    {
-        public static DateTime AsStartDateTime(this int day, DayStartShift shift) => DateTime.FromOADate(day) + shift.Shift;
-
-        public static DateTime AsEndDateTime(this int day, DayStartShift shift) => DateTime.FromOADate(day + 1) + shift.Shift;
-    }
-
     public static class DateTimeHelper
     {
         /// <summary>
@@ -173,6 +163,21 @@ namespace Oblatix.ManicTime.Shared.DayStartShifting
         public static DateTime AsStartDate(this DateTime time, TimeSpan dayStartShift) => (time - dayStartShift).Date;
 
         public static DateTime GetShiftedTime(this DateTime time, TimeSpan dayStartShift) => time - dayStartShift;
+    }
+}
+
+namespace Oblatix.ManicTime.Shared.Time
+{
+    using Oblatix.ManicTime.Shared.AppSettings;
+
+    /// <summary>
+    /// "Windows format" day numbers are OLE Automation dates; a shifted day starts at the shift.
+    /// </summary>
+    public static class WindowsDayStartShiftHelper
+    {
+        public static DateTime AsStartDateTime(this int day, DayStartShift shift) => DateTime.FromOADate(day) + shift.Shift;
+
+        public static DateTime AsEndDateTime(this int day, DayStartShift shift) => DateTime.FromOADate(day + 1) + shift.Shift;
     }
 }
 

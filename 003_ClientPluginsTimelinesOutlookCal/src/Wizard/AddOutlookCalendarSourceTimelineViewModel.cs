@@ -185,8 +185,8 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             OutlookCalendarTimeline outlookCalendarTimeline;
             if (State.EditedTimeline == null)
             {
-                outlookCalendarTimeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarTimelineProvider.Name, OutlookCalendarTimelineProvider.Name);
-                outlookCalendarTimeline.SourceTypeName = OutlookCalendarTimelineProvider.Name;
+                outlookCalendarTimeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                outlookCalendarTimeline.SourceTypeName = OutlookCalendarPlugin.TimelineTypeName;
             }
             else
             {

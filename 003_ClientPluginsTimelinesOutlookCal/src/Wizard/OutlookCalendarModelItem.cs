@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Oblatix.Client.Shared;
 using Oblatix.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
