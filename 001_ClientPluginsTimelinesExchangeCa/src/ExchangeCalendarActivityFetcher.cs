@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Client.Plugins;
 using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Common.Calendar;
 using Oblatix.ManicTime.Common.Servers.Repositories;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
@@ -53,6 +52,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
             // query range.
             var shiftActivitiesTo = dayStartShift.GetActivitiesInShiftedSystemViewTimeZone(startDate);
             var shiftActivitiesFrom = dayStartShift.GetActivitiesInShiftedSystemViewTimeZone(endDate);
+            _credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
             foreach (var calendarEvent in _office365CalenderService.GetCalendarEvents(shiftActivitiesTo, shiftActivitiesFrom))
             {
                 // Private events share one group and one name, so neither the subject nor the

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Oblatix.ManicTime.Client.Views.DayView;
-using Oblatix.ManicTime.Common.Calendar;
 using Oblatix.ManicTime.Common.Servers.Repositories;
 using Oblatix.ManicTime.Plugins;
 using Oblatix.ManicTime.Plugins.Activities;
@@ -11,7 +10,6 @@ using Oblatix.ManicTime.Plugins.Groups;
 using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.TimeRange;
 
 // ReSharper disable LocalizableElement
 
@@ -91,6 +89,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
         // range.
         var shiftActivitiesFrom = dayStartShift.GetActivitiesInShiftedSystemViewTimeZone(endDate);
         
+        _credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
         foreach (var calendarEvent in _office365CalenderService.GetCalendarEvents(shiftActivitiesTo, shiftActivitiesFrom))
         {
             // Private events share one group and one name, so neither the subject nor the

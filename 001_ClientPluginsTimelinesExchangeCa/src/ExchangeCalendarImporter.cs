@@ -29,9 +29,9 @@ public static class ExchangeCalendarImporter
     {
         // Stored user and encrypted password take precedence; only timelines without both fall
         // through to the Office 365 token path.
-        if (timeline.Properties.TryGetValue(ExchangeCalendarLoaderConstants.PasswordEncrypted, out var pw))
+        if (timeline.Properties.TryGetValue(ExchangeCalendarLoaderPluginConstants.PasswordEncrypted, out var pw))
         {
-            if (timeline.Properties.TryGetValue(ExchangeCalendarLoaderConstants.User, out var user))
+            if (timeline.Properties.TryGetValue(ExchangeCalendarLoaderPluginConstants.User, out var user))
             {
                 // The fetch window is padded by one day on each side so items that start before or
                 // end after the range are still returned; clipping happens later.

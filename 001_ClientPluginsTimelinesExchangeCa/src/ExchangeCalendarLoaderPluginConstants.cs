@@ -8,4 +8,10 @@ public class ExchangeCalendarLoaderPluginConstants
 {
     public const string SourceTypeName = "ManicTime/ExchangeCalendar";
     public const string TimelineTypeName = "ManicTime/ExchangeCalendar";
+
+    /// <summary>
+    /// Timeline property names of the legacy user and password sign-in.
+    /// </summary>
+    public const string User = "User";
+    public const string PasswordEncrypted = "PasswordEncrypted";
 }

@@ -1,6 +1,5 @@
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Oblatix.ManicTime.Client;
-using Oblatix.ManicTime.Client.ActivityTimelines;
 using Oblatix.ManicTime.Client.Views;
 using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Common;

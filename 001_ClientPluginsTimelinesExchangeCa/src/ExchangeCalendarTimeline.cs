@@ -1,6 +1,5 @@
 namespace ClientPlugins.Timelines.ExchangeCalendar
 {
-	using Oblatix.ManicTime.Common.TimeModel;
 	using Oblatix.ManicTime.Plugins.Timelines;
 	using System;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -37,6 +38,34 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // one used.
             return await dataAccessApi.GetCalendarItems(globCredentials.AccessToken, from, to).ConfigureAwait(false);
         }
+
+        /// <summary>
+        /// The calendar's events that overlap [from, to], their times converted from the mailbox's
+        /// zone to local time.
+        /// </summary>
+        public IEnumerable<Office365CalendarEvent> GetCalendarEvents(DateTime from, DateTime to)
+        {
+            var calendarItems = GetCalendarItems(from, to).Result;
+            var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(GetTimezoneSetting().Result.TimeZone);
+            return calendarItems.Select(item =>
+            {
+                var times = CalendarItemService.GetTimes(item, timeZoneInfo, DateTime.MinValue, DateTime.MaxValue);
+                return new Office365CalendarEvent
+                {
+                    ItemId = item.Id,
+                    Subject = item.Subject,
+                    IsPrivate = string.Equals(item.Sensitivity, "private", StringComparison.OrdinalIgnoreCase),
+                    IsOnline = item.IsOnlineMeeting,
+                    Organizer = ToPerson(item.Organizer),
+                    Attendees = (item.Attendees ?? new List<Office365Recipient>()).Select(ToPerson).ToList(),
+                    StartDate = times.StartTime,
+                    EndDate = times.EndTime
+                };
+            }).ToArray();
+        }
+
+        private static Office365CalendarPerson ToPerson(Office365Recipient recipient) =>
+            recipient?.EmailAddress == null ? null : new Office365CalendarPerson { Name = recipient.EmailAddress.Name, Email = recipient.EmailAddress.Address };
 
         public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {

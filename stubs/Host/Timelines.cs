@@ -309,12 +309,17 @@ namespace Oblatix.ManicTime.Common.Servers.Repositories
     }
 }
 
-namespace Oblatix.ManicTime.Client.Timelines.Messaging
+namespace Oblatix.ManicTime.Plugins.Timelines.Payloads
 {
     public class SaveTimelineResult
     {
         public long Timestamp { get; set; }
     }
+}
+
+namespace Oblatix.ManicTime.Client.Timelines.Messaging
+{
+    using Oblatix.ManicTime.Plugins.Timelines.Payloads;
 
     /// <summary>
     /// Saves a timeline with the host; here each save only answers the next timestamp.

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Common.Servers.Repositories;
@@ -17,10 +20,15 @@ public sealed class PluginHostFixture : IDisposable
 {
     public PluginHostFixture()
     {
+        var port = FreePort();
+        CalendarServer = new CalendarServer.CalendarServer(port, Path.Combine(AppContext.BaseDirectory, "calendar-data.json"));
+        Environment.SetEnvironmentVariable("OFFICE365_GRAPH_URL", $"http://127.0.0.1:{port}/v1.0");
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", $"http://127.0.0.1:{port}/calendar/v3/");
         ContentRoot = Directory.CreateTempSubdirectory("plugin-tests-").FullName;
         Host = PluginLoader.Load(PluginLoader.FindPluginAssemblies(AppContext.BaseDirectory), ContentRoot, Settings, People);
     }
 
+    public CalendarServer.CalendarServer CalendarServer { get; }
     public string ContentRoot { get; }
     public GlobalAppSettings Settings { get; } = new();
     public IPE People { get; } = new();
@@ -28,7 +36,33 @@ public sealed class PluginHostFixture : IDisposable
 
     public T Retriever<T>() where T : IDocumentRetreiver => Host.Services.GetServices<IDocumentRetreiver>().OfType<T>().Single();
 
-    public void Dispose() => Directory.Delete(ContentRoot, true);
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        CalendarServer.Dispose();
+        Directory.Delete(ContentRoot, true);
+    }
+}
+
+internal static class TestTimeZone
+{
+    /// <summary>
+    /// The calendar tests' expectations are written for a machine whose local zone is UTC.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void UseUtc()
+    {
+        Environment.SetEnvironmentVariable("TZ", "UTC");
+        TimeZoneInfo.ClearCachedData();
+    }
 }
 
 [CollectionDefinition("host")]

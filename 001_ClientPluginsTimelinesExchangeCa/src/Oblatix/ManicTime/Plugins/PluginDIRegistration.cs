@@ -3,6 +3,7 @@ namespace Oblatix.ManicTime.Plugins
     using ClientPlugins.Timelines.ExchangeCalendar;
     using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
     using Oblatix.ManicTime.Plugins.Timelines.ViewModels.Wizard;
+    using Oblatix.ManicTime.Shared.Plugins;
     using Microsoft.Extensions.DependencyInjection;
 
     [Plugin]
