@@ -1,5 +1,6 @@
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -23,6 +24,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             services.AddSingleton<GoogleCalendarDayViewLoader>();
             services.AddSingleton<GoogleCalendarActivityFetcher>();
             services.AddSingleton<GoogleCalendarImporter>();
+            // Transient so each wizard run starts clean.
+            services.AddTransient<AddGoogleCalendarTimelineViewModel>();
         }
     }
 }

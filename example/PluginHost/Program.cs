@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using ClientPlugins.Timelines.GoogleCalendar;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -12,6 +13,7 @@ using Oblatix.ManicTime.Client.Views.DayView;
 using Oblatix.ManicTime.Common.Core;
 using Oblatix.ManicTime.Common.Servers.Repositories;
 using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
 using Oblatix.ManicTime.Plugins.Timelines;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -28,7 +30,7 @@ if (args.Length > 0)
 var dataDir = Path.GetFullPath(args.Length > 1 ? args[1] : "plugin-data");
 var host = PluginLoader.Load(PluginLoader.FindPluginAssemblies(AppContext.BaseDirectory), dataDir, settings, ipe);
 var timelines = new Dictionary<string, Timeline>();
-Console.WriteLine($"loaded {host.Plugins.Count} plug-in classes; data in {dataDir}; type a command (types, document, status, timeline, load, fetch, members, quit)");
+Console.WriteLine($"loaded {host.Plugins.Count} plug-in classes; data in {dataDir}; type a command (types, document, status, timeline, load, fetch, import, members, quit)");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -73,6 +75,12 @@ while ((line = Console.ReadLine()) != null)
                 var timeline = timelines[words[1]];
                 var fetcher = host.Registry.ActivityFetchers[timeline.SourceTypeName];
                 foreach (var activity in fetcher.Enumerate(timeline, (int)DateTime.Parse(words[2]).ToOADate(), (int)DateTime.Parse(words[3]).ToOADate(), null, default))
+                    PrintActivity(activity);
+                break;
+            case "import" when words.Length >= 5:
+                // Google calendar import for a signed-in timeline key, as the day view would ask it.
+                var importer = host.Services.GetRequiredService<GoogleCalendarImporter>();
+                foreach (var activity in importer.GetEvents(words[1], () => new Group(), () => new Activity(), words[4..], DateTime.Parse(words[2]), DateTime.Parse(words[3])))
                     PrintActivity(activity);
                 break;
             case "members":

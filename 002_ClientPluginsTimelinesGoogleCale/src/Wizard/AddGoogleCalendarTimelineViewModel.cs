@@ -9,10 +9,8 @@ using Oblatix.ManicTime.Common;
 using Oblatix.ManicTime.Common.Core;
 using Oblatix.ManicTime.Common.Localization;
 using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Plugins.Timelines.TimelineServices;
 using Oblatix.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
-using ManicTime.GoogleCalendar.Runner;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
@@ -277,9 +275,9 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
                 return false;
             }
 
-            timeline = (GoogleCalendarTimeline) timelineFactory.Create(Constants.GoogleCalendarTimeline, "");
+            timeline = (GoogleCalendarTimeline) timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, "");
             timeline.SourceAddress = "";
-            timeline.SourceTypeName = Constants.GoogleCalendarTimeline;
+            timeline.SourceTypeName = GoogleCalendarPlugin.TimelineTypeName;
             timeline.TimelineKey = timelineKey;
         }
         else

@@ -1,0 +1,14 @@
+using System;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+/// <summary>
+/// The plug-in's hidden strings. This build holds no string table, so every id fails plainly.
+/// </summary>
+internal static class StringResolver
+{
+    public static string Lookup(int id)
+    {
+        throw new NotSupportedException($"String {id} is hidden: this build holds no string table.");
+    }
+}
