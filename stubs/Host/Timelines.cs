@@ -203,8 +203,7 @@ namespace Oblatix.ManicTime.Plugins
     {
         public T Create<T>(Timeline timeline) where T : new()
         {
-            var name = timeline.SourceTypeName ?? timeline.GenericTypeName;
-            return name != null && registry.EntityFactories.TryGetValue(name, out var create) && create() is T entity ? entity : new T();
+            return registry.EntityFactories.TryGetValue(timeline.TimelineType.Name, out var create) && create() is T entity ? entity : new T();
         }
     }
 }

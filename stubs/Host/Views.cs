@@ -61,8 +61,6 @@ namespace Oblatix.ManicTime.Client.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
