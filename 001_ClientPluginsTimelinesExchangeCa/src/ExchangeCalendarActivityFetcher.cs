@@ -72,9 +72,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
                 activity.StartTime = calendarEvent.StartDate;
                 activity.EndTime = calendarEvent.EndDate;
                 activity.Name = activityName;
-                // Organizer is dereferenced here without the null check used for groupName, so an
-                // event with no organizer throws at this point.
-                if (_iIpe.TryGetPerson(calendarEvent.Organizer.Name, out var resolvedPerson))
+                if (calendarEvent.Organizer != null && _iIpe.TryGetPerson(calendarEvent.Organizer.Name, out var resolvedPerson))
                 {
                     var memberName = resolvedPerson.Name ?? calendarEvent.Organizer.Name;
                     // Member keys are lowercased, so spellings that differ only in case map to the
@@ -88,7 +86,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
                         _iIpe.SetGroupMemberData(groupName, resolvedPerson.Email.ToLower());
                     }
                 }
-                else
+                else if (calendarEvent.Organizer != null)
                     _iIpe.SetGroupMemberData(groupName, calendarEvent.Organizer.Name.ToLower(),
                         $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}", calendarEvent.IsOnline);
 

@@ -107,9 +107,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             activity.StartTime = calendarEvent.StartDate;
             activity.EndTime = calendarEvent.EndDate;
             activity.Name = activityName;
-            // Organizer is dereferenced without the null check used for groupName, so an event
-            // with no organizer throws here.
-            if (_iIpe.TryGetPerson(calendarEvent.Organizer.Name, out var resolvedPerson))
+            if (calendarEvent.Organizer != null && _iIpe.TryGetPerson(calendarEvent.Organizer.Name, out var resolvedPerson))
             {
                 var memberName = resolvedPerson.Name ?? calendarEvent.Organizer.Name;
                 _iIpe.SetGroupMemberData(groupName, memberName.ToLower(),
@@ -119,7 +117,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     _iIpe.SetGroupMemberData(groupName, resolvedPerson.Email.ToLower());
                 }
             }
-            else
+            else if (calendarEvent.Organizer != null)
                 _iIpe.SetGroupMemberData(groupName, calendarEvent.Organizer.Name.ToLower(),
                     $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}", calendarEvent.IsOnline);
             

@@ -158,6 +158,12 @@ public static class ExchangeCalendarImporter
                     continue;
                 }
             }
+            // A timed item from the padded extra days that ends by from or starts at to is
+            // outside the range.
+            else if (calendarItemType.End.ToLocalTime() <= from || calendarItemType.Start.ToLocalTime() >= to)
+            {
+                continue;
+            }
 
             var activity = getNewActivity();
             activity.SourceId = calendarItemType.ItemId.Id;
@@ -183,8 +189,7 @@ public static class ExchangeCalendarImporter
             else
             {
                 // Timed items are clipped to the range: with from 09:00 and an item 08:00 to
-                // 10:00, the activity runs 09:00 to 10:00. No check rejects items entirely outside
-                // the range.
+                // 10:00, the activity runs 09:00 to 10:00.
                 activity.StartTime = from > calendarItemType.Start.ToLocalTime()
                     ? from
                     : calendarItemType.Start.ToLocalTime();

@@ -81,6 +81,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			catch (System.Exception ex)
 			{
 				ApplicationLog.WriteError(ex);
+				throw;
 			}
 		}
 

@@ -45,18 +45,19 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 ValidUntil = DateTimeOffset.Parse(timeline.ValidUntilUtc);
             }
-            catch (FormatException)
+            catch (Exception e) when (e is FormatException or ArgumentNullException)
             {
-                // An unreadable saved expiry becomes the earliest possible time, so it sorts
-                // before any real expiry.
+                // An unreadable or missing saved expiry becomes the earliest possible time, so it
+                // sorts before any real expiry.
                 ValidUntil = DateTimeOffset.MinValue;
             }
             // Email is not restored here and keeps whatever value it already had.
             AccessToken = timeline.AccessToken;
 
             var serializedTokenCache = timeline.SerializedTokenCache;
-            // Each saved element is converted to a byte, giving an array of the same length.
-            SerializedTokenCache = serializedTokenCache.Select(x => (byte)x).ToArray();
+            // Each saved element is converted to a byte, giving an array of the same length; no
+            // saved cache stays null.
+            SerializedTokenCache = serializedTokenCache?.Select(x => (byte)x).ToArray();
 
             SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
         }

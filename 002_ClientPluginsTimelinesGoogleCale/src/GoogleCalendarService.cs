@@ -74,13 +74,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 await GetCalendarColor(timelineKey).ConfigureAwait(false);
             }
 
-            var api = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var api = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             return await GoogleApiService.GetCalendarEventsAsync(api, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var api = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var api = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             var calendars = await GoogleApiService.GetCalendarListAsync(api).ConfigureAwait(false);
             return calendars.Items.Select(FromGoogleCalendarItem).ToArray();
         }
@@ -91,13 +91,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// </summary>
         private async Task GetCalendarColor(string timelineKey)
         {
-            var api = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            using var api = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
             CalendarColors = await GoogleApiService.GetColorsAsync(api).ConfigureAwait(false);
         }
 
         /// <summary>
-        /// Every call authorizes again and builds a new CalendarService. Tokens saved in the data
-        /// store for this timeline key let that happen without a new sign-in.
+        /// Every call authorizes again and builds a new CalendarService, which the caller disposes.
+        /// Tokens saved in the data store for this timeline key let that happen without a new sign-in.
         /// </summary>
         private async Task<CalendarService> GetCalendarServiceAsync(string timelineKey)
         {

@@ -192,6 +192,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						Marshal.ReleaseComObject(calendarEvent);
 						calendarEvents = InvokeMember(filtered, "GetNext", BindingFlags.Public | BindingFlags.InvokeMethod);
 					}
+					Marshal.ReleaseComObject(filtered);
 					Marshal.ReleaseComObject(calendarItems);
 					Marshal.ReleaseComObject(singleCalendar);
 

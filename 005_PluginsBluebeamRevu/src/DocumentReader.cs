@@ -38,6 +38,6 @@ internal static class DocumentReader
         var state = reader.ReadInt32();
         var owner = reader.ReadString();
         var ownerAddress = reader.ReadString().Trim();
-        return new DocumentFile(name, directory, lastSaveTime, state, owner, ownerAddress);
+        return new DocumentFile(directory, name, lastSaveTime, state, owner, ownerAddress);
     }
 }

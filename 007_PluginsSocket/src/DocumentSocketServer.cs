@@ -164,7 +164,8 @@ namespace Plugins.Socket
 
         private void T_Elapsed(object sender, ElapsedEventArgs e)
         {
-            SendMessage();
+            if (!_wss.IsListening)
+                SendMessage();
         }
 
         private void SendMessage()

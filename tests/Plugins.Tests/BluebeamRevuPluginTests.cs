@@ -17,8 +17,7 @@ public sealed class BluebeamRevuPluginTests(PluginHostFixture fixture) : IDispos
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), $@"Bluebeam Software\Revu\{version}");
 
     /// <summary>
-    /// Writes Markup.jsm in the layout DocumentReader reads: its first string of an entry becomes
-    /// the Folder, the second the FileName.
+    /// Writes Markup.jsm in the layout DocumentReader reads: an entry's file name, then its folder.
     /// </summary>
     private void WriteMarkup(int version, DateTime fileTimeUtc, params (string Folder, string FileName, DateTime Saved)[] entries)
     {
@@ -35,8 +34,8 @@ public sealed class BluebeamRevuPluginTests(PluginHostFixture fixture) : IDispos
             {
                 writer.Write(0L);
                 writer.Write(false);
-                writer.Write(entryFolder);
                 writer.Write(fileName);
+                writer.Write(entryFolder);
                 writer.Write(saved.Ticks);
                 writer.Write(0);
                 writer.Write("owner");

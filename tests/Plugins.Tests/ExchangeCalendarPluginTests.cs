@@ -80,11 +80,11 @@ public class ExchangeCalendarPluginTests
 
         Assert.Null(exception);
         var activities = results[timeline].Activities;
-        Assert.Equal(new[] { "Holiday", "Standup", "Private Appointment", "Late review" }, activities.Select(a => a.Name));
+        Assert.Equal(new[] { "Holiday", "Standup", "Private Appointment", "Focus time", "Late review" }, activities.Select(a => a.Name));
         var standup = activities[1];
         Assert.Equal((MailboxTime(14, 9), MailboxTime(14, 9, 30), "Ann Lee"), (standup.StartTime, standup.EndTime, standup.CurrentGroupId));
         Assert.Equal("Private Appointment", activities[2].CurrentGroupId);
-        Assert.Equal((UtcTime(14, 23), UtcTime(15, 1)), (activities[3].StartTime, activities[3].EndTime));
+        Assert.Equal((UtcTime(14, 23), UtcTime(15, 1)), (activities[4].StartTime, activities[4].EndTime));
 
         const string link = "https://outlook.office.com/calendar/item/g1";
         Assert.Equal(new[]
@@ -99,6 +99,8 @@ public class ExchangeCalendarPluginTests
             new GroupMemberData("Ann Lee", "dee ramos", link, true)
         }, members.Where(m => m.Url == link || m.Url == null).Take(8));
         Assert.Contains(new GroupMemberData("Private Appointment", "me", "https://outlook.office.com/calendar/item/g2", false), members);
+        // An event with no organizer still records its attendees.
+        Assert.Contains(new GroupMemberData(null, "bob", "https://outlook.office.com/calendar/item/g5", false), members);
     }
 
     [Fact]
@@ -111,8 +113,12 @@ public class ExchangeCalendarPluginTests
 
         var members = MembersRecordedBy(() => activities = fetcher.Enumerate(timeline, (int)Day.ToOADate(), (int)Day.AddDays(1).ToOADate(), null, default).ToArray());
 
-        Assert.Equal(new[] { "Holiday", "Late review", "Private Appointment", "Standup" }, activities.Select(a => a.Name));
+        Assert.Equal(new[] { "Holiday", "Late review", "Focus time", "Private Appointment", "Standup" }, activities.Select(a => a.Name));
         Assert.Contains(new GroupMemberData("Ann Lee", "carl diaz", "https://outlook.office.com/calendar/item/g1", true), members);
+
+        // A timeline saved with no token cache still fetches with its valid token.
+        timeline.SerializedTokenCache = null;
+        Assert.Equal(5, fetcher.Enumerate(timeline, (int)Day.ToOADate(), (int)Day.AddDays(1).ToOADate(), null, default).Count());
     }
 
     [Fact]
@@ -128,11 +134,11 @@ public class ExchangeCalendarPluginTests
         var firstDay = Import(Day);
         var secondDay = Import(Day.AddDays(1));
 
-        Assert.Equal(new[] { "Holiday", "Standup (at Room 2) (tags: Work, Team )", "Doctor", "Late review" }, firstDay.Select(a => a.DisplayName));
+        Assert.Equal(new[] { "Holiday", "Standup (at Room 2) (tags: Work, Team )", "Doctor", "Focus time", "Late review" }, firstDay.Select(a => a.DisplayName));
         Assert.Single(firstDay.Select(a => a.Group).Distinct());
         Assert.Equal("Event list", firstDay[0].Group.DisplayName);
         Assert.Equal((Day, Day.AddDays(1), true), (firstDay[0].StartTime, firstDay[0].EndTime, firstDay[0].IsActive));
-        Assert.Equal((UtcTime(14, 23), Day.AddDays(1)), (firstDay[3].StartTime, firstDay[3].EndTime));
+        Assert.Equal((UtcTime(14, 23), Day.AddDays(1)), (firstDay[4].StartTime, firstDay[4].EndTime));
         Assert.Equal(new[] { "Late review" }, secondDay.Select(a => a.DisplayName));
         Assert.Equal((Day.AddDays(1), UtcTime(15, 1)), (secondDay[0].StartTime, secondDay[0].EndTime));
     }

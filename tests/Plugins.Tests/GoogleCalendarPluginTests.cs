@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Threading;
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Microsoft.Extensions.DependencyInjection;
@@ -48,6 +50,30 @@ public class GoogleCalendarPluginTests(PluginHostFixture fixture)
         Assert.IsType<GoogleCalendarActivityFetcher>(registry.ActivityFetchers[name]);
         Assert.IsType<AddGoogleCalendarTimelineViewModel>(registry.AddTimelineViewModelFactories[name]());
         Assert.IsType<GoogleCalendarTimeline>(fixture.Host.Services.GetRequiredService<ITimelineFactory>().Create(name, "Home"));
+    }
+
+    [Fact]
+    public void EditedTimelineWhoseCalendarsCannotBeListedShowsTheError()
+    {
+        var page = (AddGoogleCalendarTimelineViewModel)fixture.Host.Registry.AddTimelineViewModelFactories[GoogleCalendarPlugin.TimelineTypeName]();
+        var timeline = (GoogleCalendarTimeline)fixture.Host.Services.GetRequiredService<ITimelineFactory>().Create(GoogleCalendarPlugin.TimelineTypeName, "Home");
+        timeline.TimelineKey = SignedInTimelineKey();
+        page.State.EditedTimeline = timeline;
+        var server = Environment.GetEnvironmentVariable("GOOGLE_CALENDAR_URL");
+        // Offline: nothing listens on this loopback port.
+        Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", "http://127.0.0.1:9/calendar/v3/");
+        try
+        {
+            page.OnViewLoaded(false);
+            SpinWait.SpinUntil(() => page.Error != null, TimeSpan.FromSeconds(20));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GOOGLE_CALENDAR_URL", server);
+        }
+
+        Assert.IsType<HttpRequestException>(page.Error);
+        Assert.False(page.ConnectionSuccessful);
     }
 
     [Fact]

@@ -1,10 +1,12 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
 using Plugins.Socket;
 using WebSocketSharp;
+using WebSocketSharp.Server;
 using Xunit;
 
 namespace Plugins.Tests;
@@ -83,6 +85,22 @@ public class SocketPluginTests(PluginHostFixture fixture)
             () => Document("Telegram", 4106));
 
         Assert.Equal("Bob", document?.DocumentGroupName);
+    }
+
+    [Fact]
+    public void ListeningServerIsNotStartedAgainEachSecond()
+    {
+        var failedStarts = 0;
+        EventHandler<FirstChanceExceptionEventArgs> count = (_, e) =>
+        {
+            if (e.Exception is InvalidOperationException && e.Exception.TargetSite?.DeclaringType?.Assembly == typeof(WebSocketServer).Assembly)
+                Interlocked.Increment(ref failedStarts);
+        };
+        AppDomain.CurrentDomain.FirstChanceException += count;
+        Thread.Sleep(2500);
+        AppDomain.CurrentDomain.FirstChanceException -= count;
+
+        Assert.Equal(0, failedStarts);
     }
 
     [Fact]

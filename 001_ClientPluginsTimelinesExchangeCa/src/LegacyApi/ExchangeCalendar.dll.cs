@@ -25,7 +25,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 			CalendarViewType view = new CalendarViewType { StartDate = from, EndDate = to };
 			view.MaxEntriesReturned = ConstantPool.GetInt(14);
 			view.MaxEntriesReturnedSpecified = ConstantPool.GetInt(2) != 0;
-			return FindCalendarItems(client, view);
+			try
+			{
+				return FindCalendarItems(client, view);
+			}
+			finally
+			{
+				// The items are read by then, so the channel is released whether FindItem answered or threw.
+				client.Abort();
+			}
 		}
 
 		private static IEnumerable<CalendarItemType> FindCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType view)

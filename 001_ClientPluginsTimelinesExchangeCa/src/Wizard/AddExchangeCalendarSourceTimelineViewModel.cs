@@ -186,14 +186,11 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 		{
 			Title = ((!string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName)) ? base.State.EditedTimeline.DisplayName : Translation.Current["Office 365 Calendar"]);
 			ExchangeCalendarTimeline ocTimeline = (ExchangeCalendarTimeline)base.State.EditedTimeline;
-			// Without a stored token, the timeline's saved credentials become the global
-			// credentials before the connection test uses them.
-			if (ocTimeline.AccessToken == null)
+			// With a stored token, the timeline's saved credentials become the global credentials
+			// before the connection test refreshes them silently.
+			if (ocTimeline.AccessToken != null)
 			{
 				_office365Credentials.SetGlobalCredentialsFromTimelineOptions(ocTimeline);
-			}
-			else
-			{
 				_oldIntegratedAuthenticationSetting = true;
 			}
 			// The interval is stored as a TimeSpan and shown in seconds, so 30 minutes shows as
@@ -271,10 +268,12 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 	{
 		// Cancel only does something while a test is running; otherwise this method neither
 		// cancels nor requests a close.
-		if (_cts != null)
+		// Read once: the test's finally may clear the field on a pool thread meanwhile.
+		var cts = _cts;
+		if (cts != null)
 		{
-			_cts.Cancel();
-			_cts.Dispose();
+			cts.Cancel();
+			cts.Dispose();
 			OnCloseRequested(MessageButtons.Cancel);
 		}
 	}

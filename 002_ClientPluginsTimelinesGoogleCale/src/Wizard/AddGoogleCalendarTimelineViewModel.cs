@@ -164,7 +164,15 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         if (!isNewTimeline)
         {
             Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["<AddGoogleCalendarTimelineTitle/>"] : State.EditedTimeline.DisplayName;
-            await LoadCalendarList();
+            // As in Authorize, a failure goes to Error rather than out of this async void handler.
+            try
+            {
+                await LoadCalendarList();
+            }
+            catch (Exception e)
+            {
+                Error = e;
+            }
         }
 
         // Sign-in is offered only for new timelines. An edited timeline keeps the account its key
@@ -178,6 +186,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         ShowCancelButton = true;
 
         cts = new CancellationTokenSource();
+        // A retry starts clean, so an earlier failure does not outlive a successful sign-in.
+        Error = null;
             
         try
         {
@@ -201,10 +211,12 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         }
 
         // Failures are routed to Error because exceptions escaping this async void handler would
-        // not reach any caller.
+        // not reach any caller. Without a credential (cancelled or failed sign-in) the list is not
+        // loaded, since loading it would start another sign-in.
         try
         {
-            await LoadCalendarList();
+            if (credential != null)
+                await LoadCalendarList();
         }
         catch (Exception e)
         {
@@ -288,7 +300,8 @@ public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWiza
         timeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current["<AddGoogleCalendarTimelineDefaultTitle/>"];
         timeline.UpdateInterval = TimeSpan.FromMinutes(1);
 
-        var visibleCalendars = CalendarList.Where(x => x.IsChecked).ToArray();
+        // A list that failed to load counts as no calendar checked.
+        var visibleCalendars = CalendarList?.Where(x => x.IsChecked).ToArray() ?? [];
         // At least one calendar must be checked, otherwise the error is shown and the page stays
         // open.
         if (!visibleCalendars.Any())
