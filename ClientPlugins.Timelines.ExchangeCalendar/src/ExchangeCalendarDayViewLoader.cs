@@ -23,16 +23,16 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
     private readonly ITimelineEntityFactory _itemFactory;
     private readonly Office365Credentials _credentials;
-    private readonly Office365CalendarService _office365CalenderService;
-    private readonly IPE _iIpe;
+    private readonly Office365CalendarService _office365CalendarService;
+    private readonly IPE _ipe;
     private readonly GlobalAppSettings _globalAppSettings;
 
-    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
     {
         _itemFactory = timelineEntityFactory;
         _credentials = credentials;
-        _office365CalenderService = office365CalenderService;
-        _iIpe = iIpe;
+        _office365CalendarService = office365CalendarService;
+        _ipe = ipe;
         _globalAppSettings = globalAppSettings;
     }
 
@@ -63,7 +63,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             var timelines = timelinesWithTimestamps.Keys;
             // Every timeline starts with a null entry, so the dictionary always holds all
             // requested keys.
-            var result = timelines.Select(t => t).ToDictionary(a => a, a => (DayViewLoadResult?)null);
+            var result = timelines.ToDictionary(a => a, a => (DayViewLoadResult?)null);
             foreach (var t in timelines)
             {
                 var outputActivities =
@@ -83,14 +83,11 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
     {
         var outputActivities = new List<Activity>();
         var dayStartShift = new DayStartShift(startDate);
-        var shiftActivitiesTo = dayStartShift.GetActivitiesInShiftedSystemViewTimeZone(startDate);
-        // The names look swapped: "shiftActivitiesTo" is the shifted start and
-        // "shiftActivitiesFrom" the shifted end, and they are passed in that order as the query
-        // range.
-        var shiftActivitiesFrom = dayStartShift.GetActivitiesInShiftedSystemViewTimeZone(endDate);
+        var shiftedFrom = dayStartShift.GetActivitiesInShiftedSystemViewTimeZone(startDate);
+        var shiftedTo = dayStartShift.GetActivitiesInShiftedSystemViewTimeZone(endDate);
         
         _credentials.SetGlobalCredentialsFromTimelineOptions((ExchangeCalendarTimeline)timeline);
-        foreach (var calendarEvent in _office365CalenderService.GetCalendarEvents(shiftActivitiesTo, shiftActivitiesFrom))
+        foreach (var calendarEvent in _office365CalendarService.GetCalendarEvents(shiftedFrom, shiftedTo))
         {
             // Private events share one group and one name, so neither the subject nor the
             // organizer shows up in the timeline.
@@ -98,8 +95,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             var activityName = calendarEvent.IsPrivate ? "Private Appointment" : calendarEvent.Subject;
             var attendees = calendarEvent.Attendees.Select(ext =>
             {
-                var extNames = ext.Name.Equals(ext.Email) ? ext.Name.Split('@')[0] : ext.Name;
-                return (extNames, ext.Email);
+                var extName = ext.Name.Equals(ext.Email) ? ext.Name.Split('@')[0] : ext.Name;
+                return (extName, ext.Email);
             }).ToList();
 
             var activity = _itemFactory.Create<Activity>(timeline);
@@ -107,54 +104,54 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
             activity.StartTime = calendarEvent.StartDate;
             activity.EndTime = calendarEvent.EndDate;
             activity.Name = activityName;
-            if (calendarEvent.Organizer != null && _iIpe.TryGetPerson(calendarEvent.Organizer.Name, out var resolvedPerson))
+            if (calendarEvent.Organizer != null && _ipe.TryGetPerson(calendarEvent.Organizer.Name, out var resolvedPerson))
             {
                 var memberName = resolvedPerson.Name ?? calendarEvent.Organizer.Name;
-                _iIpe.SetGroupMemberData(groupName, memberName.ToLower(),
+                _ipe.SetGroupMemberData(groupName, memberName.ToLower(),
                     $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}", calendarEvent.IsOnline);
                 if (!string.IsNullOrWhiteSpace(resolvedPerson.Email))
                 {
-                    _iIpe.SetGroupMemberData(groupName, resolvedPerson.Email.ToLower());
+                    _ipe.SetGroupMemberData(groupName, resolvedPerson.Email.ToLower());
                 }
             }
             else if (calendarEvent.Organizer != null)
-                _iIpe.SetGroupMemberData(groupName, calendarEvent.Organizer.Name.ToLower(),
+                _ipe.SetGroupMemberData(groupName, calendarEvent.Organizer.Name.ToLower(),
                     $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}", calendarEvent.IsOnline);
             
             foreach (var (extName, extEmail) in attendees)
             {
-                if (_iIpe.TryGetPerson(extName, out var memberPerson))
+                if (_ipe.TryGetPerson(extName, out var memberPerson))
                 {
                     var memberName = memberPerson.Name ?? extName;
                     // With MergeDuplicatedNames on, a name that also belongs to a different known
                     // person gets a "?/ " prefix so the two stay apart.
-                    if (_globalAppSettings.MergeDuplicatedNames && _iIpe.TryGetPerson(memberName, out resolvedPerson,
+                    if (_globalAppSettings.MergeDuplicatedNames && _ipe.TryGetPerson(memberName, out resolvedPerson,
                             excludedPersonId: memberPerson.Id))
                     {
                         memberName = $"?/ {memberName}";
                     }
 
-                    _iIpe.SetGroupMemberData(groupName, memberName.ToLower(),
+                    _ipe.SetGroupMemberData(groupName, memberName.ToLower(),
                         $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}", calendarEvent.IsOnline);
                     if (!string.IsNullOrWhiteSpace(memberPerson.Email))
                     {
-                        _iIpe.SetGroupMemberData(groupName, memberPerson.Email.ToLower());
+                        _ipe.SetGroupMemberData(groupName, memberPerson.Email.ToLower());
                     }
                 }
                 else
                 {
                     // An unmatched attendee is always recorded under its display name, then also
                     // under the resolved person's name or, failing that, the raw email address.
-                    _iIpe.SetGroupMemberData(groupName, extName.ToLower(),
+                    _ipe.SetGroupMemberData(groupName, extName.ToLower(),
                         $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}", calendarEvent.IsOnline);
-                    if (_iIpe.TryGetPerson(extEmail, out memberPerson))
+                    if (_ipe.TryGetPerson(extEmail, out memberPerson))
                     {
-                        _iIpe.SetGroupMemberData(groupName, memberPerson.Name?.ToLower() ?? extName.ToLower(),
+                        _ipe.SetGroupMemberData(groupName, memberPerson.Name?.ToLower() ?? extName.ToLower(),
                             $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}", calendarEvent.IsOnline);
                     }
                     else
                     {
-                        _iIpe.SetGroupMemberData(groupName, extEmail.ToLower(),
+                        _ipe.SetGroupMemberData(groupName, extEmail.ToLower(),
                             $"https://outlook.office.com/calendar/item/{calendarEvent.ItemId}",
                             calendarEvent.IsOnline);
                     }

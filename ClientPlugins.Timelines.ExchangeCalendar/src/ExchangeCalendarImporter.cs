@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar;
 public static class ExchangeCalendarImporter
 {
     public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup,
-        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword,
+        Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword,
         TimeSpan dayStartShift)
     {
         // Stored user and encrypted password take precedence; only timelines without both fall
@@ -48,8 +48,8 @@ public static class ExchangeCalendarImporter
 
         // .Result blocks the caller until both async calls complete, so this method is synchronous
         // end to end.
-        var calendarItems = office365CalenderService.GetCalendarItems(from.AddDays(-1.0), to.AddDays(1.0), timeline).Result;
-        var timezoneSetting = office365CalenderService.GetTimezoneSetting(timeline).Result;
+        var calendarItems = office365CalendarService.GetCalendarItems(from.AddDays(-1.0), to.AddDays(1.0), timeline).Result;
+        var timezoneSetting = office365CalendarService.GetTimezoneSetting(timeline).Result;
         return getEvents(getNewActivity, getNewGroup, calendarItems, from, to, dayStartShift, timezoneSetting);
     }
 
@@ -108,7 +108,7 @@ public static class ExchangeCalendarImporter
                                     + (calendarItem.Categories != null && (calendarItem?.Categories.Count > 0)
                                         ? ClientPlugins.Timelines.ExchangeCalendar.Resources.ExchangeCalendarPlugin
                                               .TagsIn +
-                                          string.Join(", ", (List<object>)calendarItem.Categories) + " )"
+                                          string.Join(", ", calendarItem.Categories) + " )"
                                         : "");
             if (!calendarItem.IsAllDay)
             {

@@ -21,7 +21,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel
 			ExchangeCalendarTimeline timeline;
 			if (base.State.EditedTimeline == null)
 			{
-				timeline = (ExchangeCalendarTimeline)_dataFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+				timeline = (ExchangeCalendarTimeline)_timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
 				timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
 			}
 			else
@@ -37,7 +37,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel
 			timeline.SerializedTokenCache = _office365Credentials.SerializedTokenCache.Select(b => (int)b).ToArray();
 			timeline.SerializedTokenCacheFormat = _office365Credentials.SerializedTokenCacheFormat;
 
-			ExchangeCalendarImporter.GetEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), Clock.Now().Date, Clock.Now().AddDays(1).Date, _office365CalenderService, null, _globalAppSettings.GetSnapshot().GetDayStartShift());
+			ExchangeCalendarImporter.GetEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), Clock.Now().Date, Clock.Now().AddDays(1).Date, _office365CalendarService, null, _globalAppSettings.GetSnapshot().GetDayStartShift());
 
 			timeline.SourceAddress = "";
 			if (base.State.EditedTimeline == null)

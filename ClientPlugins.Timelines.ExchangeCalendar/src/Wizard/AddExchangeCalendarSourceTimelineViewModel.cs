@@ -18,7 +18,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 
 public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
 {
-	private readonly ITimelineFactory _dataFactory;
+	private readonly ITimelineFactory _timelineFactory;
 
 	private readonly ITimelineEntityFactory _timelineEntityFactory;
 
@@ -26,7 +26,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 
 	private readonly Office365Credentials _office365Credentials;
 
-	private readonly Office365CalendarService _office365CalenderService;
+	private readonly Office365CalendarService _office365CalendarService;
 
 	private readonly IPE _ipe;
 
@@ -158,14 +158,14 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 		}
 	}
 
-	public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+	public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
 	{
-		_dataFactory = timelineFactory;
+		_timelineFactory = timelineFactory;
 		_timelineEntityFactory = timelineEntityFactory;
 		_office365Credentials = credentials;
 		_office365Authentication = authentication;
-		_office365CalenderService = office365CalenderService;
-		_ipe = iIpe;
+		_office365CalendarService = office365CalendarService;
+		_ipe = ipe;
 		_globalAppSettings = globalAppSettings;
 		base.Name = Translation.Current["Exchange calendar"];
 		Title = Translation.Current["Exchange calendar"];
@@ -185,12 +185,12 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 		if (base.State.EditedTimeline != null)
 		{
 			Title = ((!string.IsNullOrEmpty(base.State.EditedTimeline.DisplayName)) ? base.State.EditedTimeline.DisplayName : Translation.Current["Office 365 Calendar"]);
-			ExchangeCalendarTimeline ocTimeline = (ExchangeCalendarTimeline)base.State.EditedTimeline;
+			ExchangeCalendarTimeline exchangeTimeline = (ExchangeCalendarTimeline)base.State.EditedTimeline;
 			// With a stored token, the timeline's saved credentials become the global credentials
 			// before the connection test refreshes them silently.
-			if (ocTimeline.AccessToken != null)
+			if (exchangeTimeline.AccessToken != null)
 			{
-				_office365Credentials.SetGlobalCredentialsFromTimelineOptions(ocTimeline);
+				_office365Credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
 				_oldIntegratedAuthenticationSetting = true;
 			}
 			// The interval is stored as a TimeSpan and shown in seconds, so 30 minutes shows as
@@ -216,7 +216,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 			await _office365Authentication.RefreshTokenSilentlyAsync(!_oldIntegratedAuthenticationSetting, _cts.Token).ConfigureAwait(continueOnCapturedContext: false);
 			// Reading today's items checks calendar access as well as sign-in; an exception from
 			// either step lands in the catch.
-			await _office365CalenderService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
+			await _office365CalendarService.GetCalendarItems(Clock.Now().Date, Clock.Now().Date);
 			IsAuthSuccess = true;
 		}
 		catch (Exception ex)
@@ -287,7 +287,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 	{
 		// An empty or non-numeric interval is reset to 30 seconds and does not fail validation by
 		// itself.
-		if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var result))
+		if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
 		{
 			UpdateInterval = "30";
 		}
