@@ -49,8 +49,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             // The day-start shift is read once per call, so every day in the range uses the same
             // shift even if the setting changes while results are being enumerated.
-            DayStartShift shift;
-            shift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+            DayStartShift shift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
             // Walking from endDate down to startDate returns the newest day first; a range where
             // startDate is greater than endDate yields nothing.

@@ -15,21 +15,21 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     /// </summary>
     public class GoogleCalendarImporter
     {
-        private readonly GoogleCalendarService cx;
+        private readonly GoogleCalendarService _googleCalendarService;
 
-        private readonly GlobalAppSettings cy;
+        private readonly GlobalAppSettings _globalAppSettings;
 
         public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
         {
-            this.cx = googleCalendarService;
-            this.cy = globalAppSettings;
+            _googleCalendarService = googleCalendarService;
+            _globalAppSettings = globalAppSettings;
         }
 
         public Activity[] GetEvents(string timelineKey, Func<Oblatix.ManicTime.Plugins.Groups.Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
         {
             // Blocks on the service call through .Result, so the caller's thread waits until every
             // calendar is fetched.
-            return this.cx.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(delegate(ManicTime.GoogleCalendar.CalendarEventGroup a)
+            return _googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result.SelectMany(delegate(ManicTime.GoogleCalendar.CalendarEventGroup a)
             {
                 Oblatix.ManicTime.Plugins.Groups.Group group = createGroup();
                 group.SourceId = a.Id;
@@ -37,7 +37,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 group.DisplayName = (group.DisplayKey = a.Title);
                 // Events are compared against the period's start dates shifted by the configured
                 // day start, not against raw from and to.
-                DayStartShift dayStartShift = this.cy.GetSnapshot().GetDayStartShift();
+                DayStartShift dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
                 // All-day events are dropped here, and so are events that lie wholly outside the
                 // shifted period. Events touching its edges are kept.
                 return a.CalendarEvents

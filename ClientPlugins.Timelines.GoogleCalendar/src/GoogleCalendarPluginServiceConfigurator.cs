@@ -7,18 +7,18 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 {
     public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
     {
-        private readonly PluginContext dx;
+        private readonly PluginContext _pluginContext;
 
         public GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext)
         {
-            dx = pluginContext;
+            _pluginContext = pluginContext;
         }
 
         public void ConfigureServices(IServiceCollection services)
         {
             // The service instance is created eagerly with the plugin's content directory, so it
             // exists before anything resolves it.
-            services.AddSingleton(new GoogleCalendarService(dx.ContentDir));
+            services.AddSingleton(new GoogleCalendarService(_pluginContext.ContentDir));
             // The remaining types are singletons built by the container, which supplies their
             // constructor arguments.
             services.AddSingleton<GoogleCalendarDayViewLoader>();
