@@ -34,7 +34,7 @@ public class OutlookCalendarActivityFetcher : IActivityFetcher
         OutlookCalendarTimeline calendarTimeline = (OutlookCalendarTimeline)timeline;
         // The day start shift is read once per enumeration and used for both the day bounds and
         // the import.
-        DayStartShift dayStartShift = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+        DayStartShift dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
         // Walks days from endDate down to startDate so the oldest days come last; with startDate
         // greater than endDate nothing is returned. Each day is fetched only when the caller pulls
         // that far, because this is an iterator.

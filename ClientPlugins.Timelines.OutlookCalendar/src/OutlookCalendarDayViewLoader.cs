@@ -42,12 +42,12 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
                         OutlookCalendarTimeline calendarTimeline = (OutlookCalendarTimeline)item;
                         // Each timeline reports its own result through onLoadComplete, so the
                         // callback runs once per timeline rather than once for the whole set.
-                        onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(calendarTimeline.OutlookCalendars, calendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(calendarTimeline), () => timelineEntityFactory.Create<Activity>(calendarTimeline), fromLocalTime, toLocalTime, globalAppSettings.GetSnapshot(null, false).GetDayStartShift()), new Folder[0])), null);
+                        onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline a) => a, (Timeline a) => new DayViewLoadResult(OutlookCalendarImporter.GetEvents(calendarTimeline.OutlookCalendars, calendarTimeline.UseCategories, () => timelineEntityFactory.Create<Group>(calendarTimeline), () => timelineEntityFactory.Create<Activity>(calendarTimeline), fromLocalTime, toLocalTime, globalAppSettings.GetSnapshot().GetDayStartShift()), new Folder[0])), null);
                     }
-                    catch (Exception ex2)
+                    catch (Exception ex)
                     {
-                        ApplicationLog.WriteError(ex2);
-                        onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), ex2);
+                        ApplicationLog.WriteError(ex);
+                        onLoadComplete(new Timeline[1] { item }.ToDictionary((Timeline a) => a, (Timeline a) => (DayViewLoadResult)null), ex);
                     }
                 }
             }

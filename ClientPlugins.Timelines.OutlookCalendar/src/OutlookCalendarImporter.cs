@@ -30,7 +30,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		DateTime to,
 		TimeSpan dayStartShift)
 		{
-			object mainOlFolder = null;
+			object outlookApplication = null;
 			try
 			{
 				// First tries to attach to a running instance; a COMException from that falls back
@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				{
 					try
 					{
-						mainOlFolder = MarshalEx.GetActiveObject("Outlook.Application");
+						outlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
 					}
 					catch (System.IO.FileNotFoundException x)
 					{
@@ -48,18 +48,18 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						if (!x.Message.Contains("Class Outlook.Application does not exist in registry on the client or on the server"))
 							throw;
 						ApplicationLog.WriteError(x);
-						mainOlFolder = MarshalEx.GetActiveObject("Outlook.Application");
+						outlookApplication = MarshalEx.GetActiveObject("Outlook.Application");
 					}
 				}
 				catch (COMException e)
 				{
 					ApplicationLog.WriteError(e);
-					mainOlFolder = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+					outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
 				}
-				var session = InvokeMember(mainOlFolder, "Session", BindingFlags.Public | BindingFlags.GetProperty);
+				var session = InvokeMember(outlookApplication, "Session", BindingFlags.Public | BindingFlags.GetProperty);
 				var result = new List<Activity>();
 				var outlookGroups = new OutlookGroups();
-				var outlookNamespace = InvokeMember(mainOlFolder, Strings.GetString(19941),
+				var outlookNamespace = InvokeMember(outlookApplication, Strings.GetString(19941),
 					BindingFlags.Public | BindingFlags.InvokeMethod, new object[] { Strings.GetString(19794) });
 				try
 				{
@@ -106,14 +106,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					InvokeMember(calendarItems, "Sort", BindingFlags.Public | BindingFlags.InvokeMethod, new object[] { "[Start]", false });
 					InvokeMember(calendarItems, Strings.GetString(20181), BindingFlags.Public | BindingFlags.SetProperty, new object[] { true });
 					var filtered = InvokeMember(calendarItems, "Restrict", BindingFlags.Public | BindingFlags.InvokeMethod, new object[] { filter });
-					var calendarEvents = InvokeMember(filtered, "GetFirst", BindingFlags.Public | BindingFlags.InvokeMethod, null);
+					var calendarEvent = InvokeMember(filtered, "GetFirst", BindingFlags.Public | BindingFlags.InvokeMethod, null);
 
 					// Subject groups are rebuilt per calendar, so the same subject in two
 					// calendars yields two separate groups.
 					var groupsList = new Dictionary<string, Group>();
-					while (calendarEvents != null)
+					while (calendarEvent != null)
 					{
-						var calendarEvent = calendarEvents;
 						var eventStart = (DateTime) InvokeMember(calendarEvent, "Start", BindingFlags.Public | BindingFlags.GetProperty);
 						var eventEnd = (DateTime)InvokeMember(calendarEvent, "End", BindingFlags.Public | BindingFlags.GetProperty);
 						var eventAllDayEvent = (bool)InvokeMember(calendarEvent, "AllDayEvent", BindingFlags.Public | BindingFlags.GetProperty);
@@ -131,7 +130,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 							var activity = getNewActivity();
 
 							activity.SourceId = eventId;
-							activity.DisplayName = displayName + (!string.IsNullOrEmpty(eventDetail) ? " in " + eventDetail + "" : "");
+							activity.DisplayName = displayName + (!string.IsNullOrEmpty(eventDetail) ? " in " + eventDetail : "");
 							var calendarEventCategories = InvokeMember(calendarEvent, "Categories", BindingFlags.Public | BindingFlags.GetProperty).ToString();
 							if (useCategories)
 							{
@@ -164,11 +163,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 									: eventBody)
 								: "";
 							activity.TooltipDescription = tooltip;
-							var detailsDescription = tooltip;
 							// The plain tooltip set above is replaced by the formatted tooltip on
 							// the next line.
-							activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(detailsDescription);
-							activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(detailsDescription);
+							activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(tooltip);
+							activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(tooltip);
 
 							// All-day events cover the whole requested range and are marked
 							// inactive rather than keeping their own times.
@@ -190,7 +188,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 						// Released before advancing so each item's COM reference is dropped within
 						// the loop.
 						Marshal.ReleaseComObject(calendarEvent);
-						calendarEvents = InvokeMember(filtered, "GetNext", BindingFlags.Public | BindingFlags.InvokeMethod);
+						calendarEvent = InvokeMember(filtered, "GetNext", BindingFlags.Public | BindingFlags.InvokeMethod);
 					}
 					Marshal.ReleaseComObject(filtered);
 					Marshal.ReleaseComObject(calendarItems);
@@ -203,8 +201,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			}
 			finally
 			{
-				if (mainOlFolder != null)
-					Marshal.ReleaseComObject(mainOlFolder);
+				if (outlookApplication != null)
+					Marshal.ReleaseComObject(outlookApplication);
 			}
 		}
 	
@@ -214,11 +212,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 		/// </summary>
 		public static List<OutlookCalendarFolder> GetAllCalendarFolders()
 		{
-			object olApp = null;
+			object outlookApplication = null;
 			try
 			{
-				olApp = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
-				var outlookSession = InvokeMember(olApp, "Session", BindingFlags.GetProperty);
+				outlookApplication = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
+				var outlookSession = InvokeMember(outlookApplication, "Session", BindingFlags.GetProperty);
 				var outlookFolders = InvokeMember(outlookSession, "Folders", BindingFlags.GetProperty);
 				var result = new List<OutlookCalendarFolder>();
 				GetCalendarFoldersFromFolders(result, "", outlookFolders, 1);
@@ -228,8 +226,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			}
 			finally
 			{
-				if (olApp != null)
-					Marshal.ReleaseComObject(olApp);
+				if (outlookApplication != null)
+					Marshal.ReleaseComObject(outlookApplication);
 			}
 		}
 
@@ -253,7 +251,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					{
 						result.Add(new OutlookCalendarFolder
 						{
-							Name = string.IsNullOrEmpty(preFolder) ? folderName.ToString() : (preFolder + "/" + (folderName ?? null)),
+							Name = string.IsNullOrEmpty(preFolder) ? folderName.ToString() : (preFolder + "/" + folderName),
 							Id = folderId.ToString()
 						});
 					}
@@ -262,7 +260,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 					// folders of type 1.
 					if ((int) folderType == 1 || foldersLevel <= 2)
 						GetCalendarFoldersFromFolders(result,
-							string.IsNullOrEmpty(preFolder) ? folderName.ToString() : (preFolder + "/" + (folderName ?? null)), subFolders,
+							string.IsNullOrEmpty(preFolder) ? folderName.ToString() : (preFolder + "/" + folderName), subFolders,
 							foldersLevel + 1);
 
 					Marshal.ReleaseComObject(subFolders);

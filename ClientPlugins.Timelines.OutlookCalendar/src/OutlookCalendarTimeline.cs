@@ -27,18 +27,17 @@ public class OutlookCalendarTimeline : Timeline
 		get
 		{
 			// A nullable read tells "never set" apart from an explicit false.
-			bool? propertyValueOrDefault = GetPropertyValueOrDefault<bool?>("UseCategories");
-			if (!propertyValueOrDefault.HasValue)
+			bool? useCategories = GetPropertyValueOrDefault<bool?>("UseCategories");
+			if (!useCategories.HasValue)
 			{
 				// Unset means categories are on; the default is written back so it is persisted
 				// from the first read.
-				bool useCategories = true;
-				UseCategories = useCategories;
-				return useCategories;
+				UseCategories = true;
+				return true;
 			}
 			else
 			{
-				return propertyValueOrDefault.GetValueOrDefault();
+				return useCategories.GetValueOrDefault();
 			}
 		}
 

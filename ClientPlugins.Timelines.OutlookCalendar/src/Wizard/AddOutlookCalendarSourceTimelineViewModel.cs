@@ -157,15 +157,15 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
         return false;
     }));
 
-    private int GetColor(string outlookCalendardId)
+    private int GetColor(string outlookCalendarId)
     {
         if (State.EditedTimeline != null)
         {
-            var color = ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars
-                .SingleOrDefault(c => c.OutlookCalendarId == outlookCalendardId );
-            if (color != null)
+            var calendar = ((OutlookCalendarTimeline)State.EditedTimeline).OutlookCalendars
+                .SingleOrDefault(c => c.OutlookCalendarId == outlookCalendarId );
+            if (calendar != null)
             {
-                return color.Color;
+                return calendar.Color;
             }
         }
         return ColorHelper.RgbValuesToColor(107, 39, 217);
