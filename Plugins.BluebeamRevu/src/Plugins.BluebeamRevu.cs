@@ -86,7 +86,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 
     private string? GetDocumentFileName(string? title)
     {
-        if (string.IsNullOrEmpty(title) == true)
+        if (string.IsNullOrEmpty(title))
             return null;
 
         // The first pattern takes the text before the first separator. The fallback takes the text
@@ -120,9 +120,9 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         // A missing file is logged once per version, and an empty set is cached for it. If the
         // file appears later, its write time differs from the default stored time, so it gets
         // loaded.
-        if (!productMarkupFileInfo.Exists == true)
+        if (!productMarkupFileInfo.Exists)
         {
-            if (m_CachedProductManifests.ContainsKey(productMajorPart) is not true)
+            if (!m_CachedProductManifests.ContainsKey(productMajorPart))
             {
                 ApplicationLog.WriteError($"File, {productMarkupFileInfo.FullName}, does not exist", []);
                 m_CachedProductManifests.Add(productMajorPart, ReadOnlyDictionary<string, DocumentFile>.Empty);
@@ -131,11 +131,11 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
         }
 
         var fileNotCachedYet = m_CachedProductManifests.GetValueOrDefault(productMajorPart) is null;
-        if (fileNotCachedYet == false)
+        if (!fileNotCachedYet)
         {
             // Any change in write time triggers a reload, including one that moves backwards.
             var isManifestChanged = productMarkupFileInfo.LastWriteTimeUtc != m_CachedManifestsLastWriteTimesUtc.GetValueOrDefault(productMajorPart);
-            if (isManifestChanged != true)
+            if (!isManifestChanged)
                 return;
         }
 
