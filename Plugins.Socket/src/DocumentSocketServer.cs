@@ -60,12 +60,12 @@ namespace Plugins.Socket
 
             DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(null as int?, timeSpan, null as int?, null);
 
-            System.Timers.Timer t = new System.Timers.Timer();
-            t.AutoReset = true;
-            t.Interval = 1000;
-            t.Elapsed += T_Elapsed;
-            t.Start();
-            SendMessage();
+            System.Timers.Timer timer = new System.Timers.Timer();
+            timer.AutoReset = true;
+            timer.Interval = 1000;
+            timer.Elapsed += Timer_Elapsed;
+            timer.Start();
+            StartServer();
         }
 
         public static DocumentInfo GetDocument(string processName, int? processId)
@@ -83,17 +83,15 @@ namespace Plugins.Socket
                 return PrepareWebDocument(browserMessage);
 
             var documentType = browserMessage.DocumentType;
-            var docName = browserMessage.DocumentName;
-            if (docName == null)
-                docName = GetDocumentName(browserMessage.Document, documentType);
-            var documentName = docName;
+            var documentName = browserMessage.DocumentName;
+            if (documentName == null)
+                documentName = GetDocumentName(browserMessage.Document, documentType);
             if (documentName == null)
                 return null;
 
-            var docGroupName =  browserMessage.DocumentGroup;
-            if (docGroupName == null)
-                docGroupName = GetDocumentGroupName(documentName, documentType);
-            var documentGroupName = docGroupName;
+            var documentGroupName = browserMessage.DocumentGroup;
+            if (documentGroupName == null)
+                documentGroupName = GetDocumentGroupName(documentName, documentType);
 
             return new DocumentInfo()
             {
@@ -162,13 +160,13 @@ namespace Plugins.Socket
             return document;
         }
 
-        private void T_Elapsed(object sender, ElapsedEventArgs e)
+        private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
             if (!_wss.IsListening)
-                SendMessage();
+                StartServer();
         }
 
-        private void SendMessage()
+        private void StartServer()
         {
             int port = 55123;
             string path = "/browser";
