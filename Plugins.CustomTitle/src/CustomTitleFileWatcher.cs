@@ -35,34 +35,34 @@ public class CustomTitleFileWatcher
 	{
 		add
 		{
-			EventHandler eventHandler2 = _cachedChanged;
-			EventHandler eventHandler3;
+			EventHandler current = _cachedChanged;
+			EventHandler expected;
 			do
 			{
-				eventHandler3 = eventHandler2;
-				EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler3, value);
-				eventHandler2 = Interlocked.CompareExchange(ref _cachedChanged, value2, eventHandler3);
+				expected = current;
+				EventHandler updated = (EventHandler)Delegate.Combine(expected, value);
+				current = Interlocked.CompareExchange(ref _cachedChanged, updated, expected);
 			}
-			while (eventHandler2 != eventHandler3);
+			while (current != expected);
 		}
 		remove
 		{
-			EventHandler eventHandler2 = _cachedChanged;
-			EventHandler eventHandler3;
+			EventHandler current = _cachedChanged;
+			EventHandler expected;
 			do
 			{
-				eventHandler3 = eventHandler2;
-				EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler3, value);
-				eventHandler2 = Interlocked.CompareExchange(ref _cachedChanged, value2, eventHandler3);
+				expected = current;
+				EventHandler updated = (EventHandler)Delegate.Remove(expected, value);
+				current = Interlocked.CompareExchange(ref _cachedChanged, updated, expected);
 			}
-			while (eventHandler2 != eventHandler3);
+			while (current != expected);
 		}
 	}
 
 	public CustomTitleFileWatcher(string path)
 	{
 		_lock = new object();
-		// An empty handler means RaisChangedEvent can invoke the delegate without a null check.
+		// An empty handler means RaiseChangedEvent can invoke the delegate without a null check.
 		_cachedChanged = delegate
 		{
 		};
@@ -134,7 +134,7 @@ public class CustomTitleFileWatcher
 			// compare drops same-named files in other subfolders.
 			if (_directoryFileSystemWatcher != null && string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
 			{
-				RaisChangedEvent();
+				RaiseChangedEvent();
 			}
 		}
 	}
@@ -145,11 +145,11 @@ public class CustomTitleFileWatcher
 		// file exists there, or when the watched path itself is renamed.
 		if ((string.Compare(e.OldFullPath, _previousDirectoryPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName))) || (string.Compare(e.FullPath, _previousDirectoryPath, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName))) || string.Compare(e.OldFullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
 		{
-			RaisChangedEvent();
+			RaiseChangedEvent();
 		}
 	}
 
-	private void RaisChangedEvent()
+	private void RaiseChangedEvent()
 	{
 		_cachedChanged(this, EventArgs.Empty);
 	}

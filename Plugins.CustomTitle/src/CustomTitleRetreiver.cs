@@ -30,7 +30,7 @@ namespace Plugins.CustomTitle
             return Path.Combine(localRulesDir, StringTable.GetString(20279));
         }
 
-        private CustomTitleFileWatcher commonRulesFileWatcher;
+        private CustomTitleFileWatcher localRulesFileWatcher;
 
         private string _localRulesFilePath;
         private string _commonRulesFilePath;
@@ -215,9 +215,9 @@ namespace Plugins.CustomTitle
                 // This replaces any existing watcher so that handlers never pile up. A failure to
                 // start is only logged, and the rules then stay cached until the process restarts.
                 StopWatchingFile();
-                commonRulesFileWatcher = new CustomTitleFileWatcher(localRulesFilePath);
-                commonRulesFileWatcher.Changed += storageFileWatcher_Changed;
-                commonRulesFileWatcher.Start();
+                localRulesFileWatcher = new CustomTitleFileWatcher(localRulesFilePath);
+                localRulesFileWatcher.Changed += localRulesFileWatcher_Changed;
+                localRulesFileWatcher.Start();
             }
             catch (Exception ex)
             {
@@ -227,15 +227,15 @@ namespace Plugins.CustomTitle
 
         private void StopWatchingFile()
         {
-            if (commonRulesFileWatcher is not null)
+            if (localRulesFileWatcher is not null)
             {
-                commonRulesFileWatcher.Changed -= storageFileWatcher_Changed;
-                commonRulesFileWatcher.Stop();
-                commonRulesFileWatcher = null;
+                localRulesFileWatcher.Changed -= localRulesFileWatcher_Changed;
+                localRulesFileWatcher.Stop();
+                localRulesFileWatcher = null;
             }
         }
 
-        private void storageFileWatcher_Changed(object source, EventArgs e)
+        private void localRulesFileWatcher_Changed(object source, EventArgs e)
         {
             lock (_lock)
             {
@@ -262,20 +262,20 @@ namespace Plugins.CustomTitle
                 string[] splitString = new[] { Environment.NewLine };
                 // Lines starting with the comment marker are skipped, and a line needs a tab after
                 // its first character, so every kept line has at least two fields.
-                IEnumerable<string> parameters = rulesFileContents.Split(splitString, StringSplitOptions.RemoveEmptyEntries).Where(s => !s.StartsWith(StringTable.GetString(20022)) && s.IndexOfAny(new[] { '\t' }) > 0);
-                return parameters.Select((string p) =>
+                IEnumerable<string> ruleLines = rulesFileContents.Split(splitString, StringSplitOptions.RemoveEmptyEntries).Where(s => !s.StartsWith(StringTable.GetString(20022)) && s.IndexOfAny(new[] { '\t' }) > 0);
+                return ruleLines.Select((string p) =>
                 {
                     // The fields are tab-separated: 0 is the process, 1 the title pattern, 4 the
                     // document pattern, 6 the document replacement, and 7 the title replacement.
                     // The other columns are not read here.
-                    string[] param = p.Split('\t', StringSplitOptions.None);
+                    string[] fields = p.Split('\t', StringSplitOptions.None);
                     return new TitleRule()
                     {
-                        ProcessName = param[0].Trim(),
-                        TitlePattern = param[1].Trim(),
-                        DocumentPattern = GetTrimmedPart(param, 4),
-                        TitleReplacement = GetTrimmedPart(param, 7),
-                        DocumentReplacement = GetTrimmedPart(param, 6),
+                        ProcessName = fields[0].Trim(),
+                        TitlePattern = fields[1].Trim(),
+                        DocumentPattern = GetTrimmedPart(fields, 4),
+                        TitleReplacement = GetTrimmedPart(fields, 7),
+                        DocumentReplacement = GetTrimmedPart(fields, 6),
                     };
                 }).ToArray();
             }
@@ -295,12 +295,12 @@ namespace Plugins.CustomTitle
             public string DocumentReplacement { get; set; }
         }
 
-        internal static string GetTrimmedPart(string[] sPList, int num)
+        internal static string GetTrimmedPart(string[] parts, int index)
         {
             // Returns null for a missing, null or blank field, so that callers can tell "not set"
             // apart from a given value with a plain null check.
-            var ret = sPList.Length > num ? sPList[num]?.Trim() : null;
-            return string.IsNullOrEmpty(ret) ? null : ret;
+            var part = parts.Length > index ? parts[index]?.Trim() : null;
+            return string.IsNullOrEmpty(part) ? null : part;
         }
     }
 }
